@@ -84,6 +84,75 @@ namespace WUApiLib
         string ServiceID { [MethodImpl(MethodImplOptions.InternalCall), DispId(0x60020008)] [return: MarshalAs(UnmanagedType.BStr)] get; }
     }
 
+    [ComImport, TypeIdentifier, Guid("3A56BFB8-576C-43F7-9335-FE4838FD7E37")]
+    public interface ICategoryCollection : System.Collections.IEnumerable
+    {
+        [DispId(0)]
+        ICategory this[int index] { [MethodImpl(MethodImplOptions.InternalCall), DispId(0)] [return: MarshalAs(UnmanagedType.Interface)] get; }
+
+        [MethodImpl(MethodImplOptions.InternalCall), DispId(-4)]
+        new System.Collections.IEnumerator GetEnumerator();
+
+        [DispId(0x60020001)]
+        int Count { [MethodImpl(MethodImplOptions.InternalCall), DispId(0x60020001)] get; }
+    }
+
+    [ComImport, TypeIdentifier, Guid("EFF90582-2DDC-480F-A06D-60F3FBC362C3")]
+    public interface StringCollection
+    {
+        [DispId(0)]
+        string this[int index] { [MethodImpl(MethodImplOptions.InternalCall), DispId(0)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+        [DispId(0x60020001)]
+        int Count { [MethodImpl(MethodImplOptions.InternalCall), DispId(0x60020001)] get; }
+    }
+
+    [ComImport, TypeIdentifier, Guid("07F7438C-7709-4CA5-B518-91279288134E")]
+    public interface UpdateCollection : System.Collections.IEnumerable
+    {
+        [MethodImpl(MethodImplOptions.InternalCall), DispId(-4)]
+        new System.Collections.IEnumerator GetEnumerator();
+    }
+
+    [ComImport, TypeIdentifier, Guid("9B0353AA-0E52-44FF-B8B0-1F7FA0437F88")]
+    public interface IUpdateServiceCollection : System.Collections.IEnumerable
+    {
+        [MethodImpl(MethodImplOptions.InternalCall), DispId(-4)]
+        new System.Collections.IEnumerator GetEnumerator();
+    }
+
+    [ComImport, TypeIdentifier, Guid("0BB8531D-7E8D-424F-986C-A0B8F60A3E7B")]
+    public interface IUpdateServiceManager2
+    {
+        [DispId(0x60020001)]
+        IUpdateServiceCollection Services { [MethodImpl(MethodImplOptions.InternalCall), DispId(0x60020001)] [return: MarshalAs(UnmanagedType.Interface)] get; }
+
+        [MethodImpl(MethodImplOptions.InternalCall), DispId(0x60020004)]
+        void RemoveService([In, MarshalAs(UnmanagedType.BStr)] string serviceID);
+
+        [MethodImpl(MethodImplOptions.InternalCall), DispId(0x60030003)]
+        [return: MarshalAs(UnmanagedType.IDispatch)]
+        object AddService2([In, MarshalAs(UnmanagedType.BStr)] string serviceID, [In] int flags, [In, MarshalAs(UnmanagedType.BStr)] string authorizationCabPath);
+    }
+
+    [ComImport, TypeIdentifier, Guid("0BB8531D-7E8D-424F-986C-A0B8F60A3E7B"), CoClass(typeof(UpdateServiceManagerClass))]
+    public interface UpdateServiceManager : IUpdateServiceManager2
+    {
+    }
+
+    [ComImport, TypeIdentifier, Guid("816858A4-260D-4260-933A-2585F1ABC76B")]
+    public interface IUpdateSession
+    {
+        [MethodImpl(MethodImplOptions.InternalCall), DispId(0x60020004)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        IUpdateSearcher CreateUpdateSearcher();
+    }
+
+    [ComImport, TypeIdentifier, Guid("816858A4-260D-4260-933A-2585F1ABC76B"), CoClass(typeof(UpdateSessionClass))]
+    public interface UpdateSession : IUpdateSession
+    {
+    }
+
     [TypeIdentifier("b596cc9f-56e5-419e-a622-e01bb457431e", "WUApiLib.ServerSelection")]
     public enum ServerSelection
     {

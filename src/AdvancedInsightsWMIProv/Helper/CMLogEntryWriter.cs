@@ -13,7 +13,7 @@ namespace AdvancedInsightsWMIProv.Helper
         private static string logFile;
         private static string oldLogFile;
 
-        public static void WriteCMLogEntry(string value, string severity)
+        public static void WriteCMLogEntry(string value, string severity = "1")
         {
             if (string.IsNullOrEmpty(logFilePath))
             {

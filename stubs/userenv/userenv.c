@@ -1,0 +1,79 @@
+/* Stands in for userenv.dll DeleteProfile: deletes the ProfileList\<sid> key in Mono's registry
+   ($MONO_REGISTRY_PATH) and the folder its ProfileImagePath names; FALSE when there is no such key. */
+#define _XOPEN_SOURCE 700
+#include <ctype.h>
+#include <ftw.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <uchar.h>
+#include <unistd.h>
+
+static int removeEntry(const char *p, const struct stat *s, int flag, struct FTW *ftw)
+{
+    return remove(p);
+}
+
+static void removeTree(const char *p)
+{
+    nftw(p, removeEntry, 16, FTW_DEPTH | FTW_PHYS);
+}
+
+/* Undoes the escaping Mono writes into values.xml */
+static void unescape(char *s)
+{
+    static const char *entities[] = { "&amp;&", "&lt;<", "&gt;>", "&quot;\"", "&apos;'" };
+    char *o = s;
+    while (*s)
+    {
+        int i = 0;
+        while (i < 5 && strncmp(s, entities[i], strlen(entities[i]) - 1))
+        {
+            i++;
+        }
+        if (i < 5)
+        {
+            s += strlen(entities[i]) - 1;
+            *o++ = entities[i][strlen(entities[i]) - 1];
+        }
+        else
+        {
+            *o++ = *s++;
+        }
+    }
+    *o = 0;
+}
+
+int DeleteProfile(const char16_t *sid, const char16_t *profilePath, const char16_t *computerName)
+{
+    char key[4096], xml[65536] = "";
+    int n = snprintf(key, sizeof key, "%s/LocalMachine/software/microsoft/windows nt/currentversion/profilelist/",
+        getenv("MONO_REGISTRY_PATH"));
+    /* A SID is ASCII; Mono keeps key folders in lower case */
+    while (*sid)
+    {
+        key[n++] = tolower(*sid++);
+    }
+    strcpy(key + n, "/values.xml");
+    FILE *f = fopen(key, "r");
+    if (f)
+    {
+        xml[fread(xml, 1, sizeof xml - 1, f)] = 0;
+        fclose(f);
+    }
+    key[n] = 0;
+    if (access(key, F_OK))
+    {
+        return 0;
+    }
+    /* Mono writes <value name="ProfileImagePath" type="...">PATH</value> */
+    char *v = strstr(xml, "name=\"ProfileImagePath\"");
+    if (v && (v = strchr(v, '>')))
+    {
+        *strchr(++v, '<') = 0;
+        unescape(v);
+        removeTree(v);
+    }
+    removeTree(key);
+    return 1;
+}
