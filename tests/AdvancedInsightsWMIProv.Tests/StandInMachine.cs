@@ -30,6 +30,11 @@ namespace AdvancedInsightsWMIProv.Tests
             {
                 key.SetValue("LogDirectory", RegistryRoot);
             }
+            // The user-session helper is the stand-in built beside the tests.
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\RallaTix\Inventory Extensions"))
+            {
+                key.SetValue("Path", Path.GetFullPath(Path.Combine(new Uri(typeof(StandInMachine).Assembly.CodeBase).LocalPath, "../../../../../../stubs/USessionInv/bin/Debug/net48")));
+            }
         }
 
         public StandInMachine()
