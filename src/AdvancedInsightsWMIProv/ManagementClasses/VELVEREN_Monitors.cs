@@ -433,9 +433,9 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
 
 
                 // Runs the bounds inventory in the user session first, then reads back the XML
-                // report it writes.
+                // report it writes; with no report (nobody logged on) no monitor has bounds.
                 UserSessionInterface.RunInventoryAsUser<VELVEREN_MonitorBound>(null, true);
-                List<VELVEREN_MonitorBound> monitorBounds = UserSessionInterface.GetXMLReport<VELVEREN_MonitorBound>();
+                List<VELVEREN_MonitorBound> monitorBounds = UserSessionInterface.GetXMLReport<VELVEREN_MonitorBound>() ?? new List<VELVEREN_MonitorBound>();
 
 
                 using (var searcher = new ManagementObjectSearcher(@"\\.\root\WMI", "SELECT * FROM WMIMonitorID"))
