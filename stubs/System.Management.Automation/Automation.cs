@@ -43,7 +43,7 @@ namespace System.Management.Automation
 
     public class ErrorRecord
     {
-        readonly string message;
+        private readonly string message;
 
         internal ErrorRecord(string message)
         {
@@ -64,7 +64,7 @@ namespace System.Management.Automation
 
     public class PowerShell : IDisposable
     {
-        readonly List<string> pipeline = new List<string>();
+        private readonly List<string> pipeline = new List<string>();
 
         public PSDataStreams Streams { get; } = new PSDataStreams();
 
@@ -73,7 +73,7 @@ namespace System.Management.Automation
         // Each Invoke starts a new pwsh, so the runspace holds no state.
         public Runspace Runspace { get; set; }
 
-        PowerShell()
+        private PowerShell()
         {
         }
 

@@ -9,7 +9,7 @@ namespace AdvancedInsightsWMIProv.Tests
 {
     public class BatteriesTests
     {
-        private static readonly string Report = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RallaTix", "Advanced Insights", "UserData", "battery-report.xml");
+        private static readonly string Report = Path.Combine(StandInMachine.UserData, "battery-report.xml");
 
         private static void Battery(StandInMachine machine, string name, string type, int designMWh, int fullMWh)
         {

@@ -9,7 +9,7 @@ namespace AdvancedInsightsWMIProv.Tests
 {
     public class MonitorsAndUninstallTests
     {
-        private static readonly string BoundsReport = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RallaTix", "Advanced Insights", "UserData", "VELVEREN_MonitorBound.xml");
+        private static readonly string BoundsReport = Path.Combine(StandInMachine.UserData, "VELVEREN_MonitorBound.xml");
 
         private static ushort[] Ascii(string text) => text.Select(c => (ushort)c).Concat(new ushort[3]).ToArray();
 

@@ -19,6 +19,9 @@ namespace AdvancedInsightsWMIProv.Tests
     {
         public static readonly string RegistryRoot = Path.Combine(Path.GetTempPath(), "standin-registry-" + Guid.NewGuid().ToString("N"));
 
+        // Where the provider's reports land (Mono's CommonApplicationData is /usr/share).
+        public static readonly string UserData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RallaTix", "Advanced Insights", "UserData");
+
         public readonly string Root = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
 
         private readonly XElement wmi = new XElement("wmi");
