@@ -15,9 +15,9 @@ namespace AdvancedInsightsWMIProv.Tests
         public void UserApps_job_lists_the_apps_of_each_profile_loading_a_hive_that_is_not_loaded()
         {
             StandInMachine machine = new StandInMachine();
-            machine.Wmi(@"root\cimv2", "Win32_UserProfile", new { SID = "S-1-5-20", LocalPath = "/nonexistent", Special = false, Loaded = true })
+            machine.Wmi(@"root\cimv2", "Win32_UserProfile", new { SID = "S-1-5-19", LocalPath = "/nonexistent", Special = false, Loaded = true })
                 .Wmi(@"root\cimv2", "Win32_UserProfile", new { SID = "S-1-5-21-9-9001", LocalPath = Path.Combine(machine.Root, "p9001"), Special = false, Loaded = false });
-            using (RegistryKey key = Registry.Users.CreateSubKey(@"S-1-5-20\" + Uninstall + "notes"))
+            using (RegistryKey key = Registry.Users.CreateSubKey(@"S-1-5-19\" + Uninstall + "notes"))
             {
                 key.SetValue("DisplayName", "Contoso Notes");
                 key.SetValue("InstallDate", "20240115");
@@ -28,11 +28,11 @@ namespace AdvancedInsightsWMIProv.Tests
             var apps = VELVEREN_UserApps.Enumerate().Cast<VELVEREN_UserApps>().ToList();
 
             Assert.Equal(new[] { "Contoso Notes", "Woodgrove Chat" }, apps.Select(a => a.DisplayName));
-            Assert.Equal((@"NT AUTHORITY\NETWORK SERVICE", "2024-01-15 00:00:00"), (apps[0].User, apps[0].InstallDate));
+            Assert.Equal((@"NT AUTHORITY\LOCAL SERVICE", "2024-01-15 00:00:00"), (apps[0].User, apps[0].InstallDate));
             Assert.Equal(("S-1-5-21-9-9001", "/opt/chat"), (apps[1].User, apps[1].InstallLocation));
             // The hive it loaded is unloaded again; the one that was loaded stays.
             Assert.False(Directory.Exists(Path.Combine(StandInMachine.RegistryRoot, "Users", "s-1-5-21-9-9001")));
-            Assert.True(Directory.Exists(Path.Combine(StandInMachine.RegistryRoot, "Users", "s-1-5-20")));
+            Assert.True(Directory.Exists(Path.Combine(StandInMachine.RegistryRoot, "Users", "s-1-5-19")));
         }
 
         // InstallLocation falls back to BundleCachePath, then to DisplayIcon's folder.
