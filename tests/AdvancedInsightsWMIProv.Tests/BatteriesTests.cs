@@ -1,8 +1,6 @@
 using AdvancedInsightsWMIProv.ManagementClasses;
-using System;
 using System.IO;
 using System.Linq;
-
 using Xunit;
 
 namespace AdvancedInsightsWMIProv.Tests
