@@ -1,6 +1,7 @@
 /* Stands in for userenv.dll DeleteProfile: deletes the ProfileList\<sid> key in Mono's registry
-   ($MONO_REGISTRY_PATH) and the folder its ProfileImagePath names; FALSE when there is no such key. */
-#define _XOPEN_SOURCE 700
+   ($MONO_REGISTRY_PATH), the folder its ProfileImagePath names and the profile's Win32_UserProfile
+   instance in $STANDIN_ROOT/wmi.xml; FALSE when there is no such key. */
+#define _GNU_SOURCE
 #include <ctype.h>
 #include <ftw.h>
 #include <stdio.h>
@@ -44,11 +45,52 @@ static void unescape(char *s)
     *o = 0;
 }
 
+/* Drops the Win32_UserProfile <instance> whose SID property is sid, with its line, from wmi.xml */
+static void removeInstance(const char *sid)
+{
+    char path[4096], property[512];
+    snprintf(path, sizeof path, "%s/wmi.xml", getenv("STANDIN_ROOT"));
+    /* The SID is the one property of the class whose value is a SID, with or without a type */
+    snprintf(property, sizeof property, ">%s</property>", sid);
+    FILE *f = fopen(path, "r");
+    if (!f)
+    {
+        return;
+    }
+    fseek(f, 0, SEEK_END);
+    long size = ftell(f);
+    rewind(f);
+    char *xml = malloc(size + 1);
+    xml[fread(xml, 1, size, f)] = 0;
+    fclose(f);
+    char *cls = strstr(xml, "<class name=\"Win32_UserProfile\">");
+    char *end = cls ? strstr(cls, "</class>") : NULL;
+    char *p = cls ? strcasestr(cls, property) : NULL;
+    if (p && (!end || p < end))
+    {
+        char *start = p, *stop = strstr(p, "</instance>") + strlen("</instance>");
+        while (strncmp(start, "<instance>", strlen("<instance>")))
+        {
+            start--;
+        }
+        while (start[-1] == ' ' || start[-1] == '\t')
+        {
+            start--;
+        }
+        stop += strncmp(stop, "\r\n", 2) ? *stop == '\n' : 2;
+        f = fopen(path, "w");
+        fwrite(xml, 1, start - xml, f);
+        fputs(stop, f);
+        fclose(f);
+    }
+    free(xml);
+}
+
 int DeleteProfile(const char16_t *sid, const char16_t *profilePath, const char16_t *computerName)
 {
     char key[4096], xml[65536] = "";
     int n = snprintf(key, sizeof key, "%s/LocalMachine/software/microsoft/windows nt/currentversion/profilelist/",
-        getenv("MONO_REGISTRY_PATH"));
+        getenv("MONO_REGISTRY_PATH")), start = n;
     /* A SID is ASCII; Mono keeps key folders in lower case */
     while (*sid)
     {
@@ -75,5 +117,6 @@ int DeleteProfile(const char16_t *sid, const char16_t *profilePath, const char16
         removeTree(v);
     }
     removeTree(key);
+    removeInstance(key + start);
     return 1;
 }

@@ -55,10 +55,13 @@ namespace AdvancedInsightsWMIProv.Tests
             StandInMachine machine = new StandInMachine();
             string path = Profile(machine, "S-1-5-21-7-7002", DateTime.Now, DateTime.Now);
             Directory.CreateDirectory(Path.Combine(path, "Documents"));
+            Profile(machine, "S-1-5-21-7-7003", DateTime.Now, DateTime.Now);
 
             Assert.True(VELVEREN_UserProfile.DeleteProfile("S-1-5-21-7-7002"));
             Assert.False(Directory.Exists(path));
             Assert.False(Directory.Exists(Path.Combine(StandInMachine.RegistryRoot, "LocalMachine", ProfileList.ToLowerInvariant().Replace('\\', '/') + "s-1-5-21-7-7002")));
+            // The profile's WMI instance goes with it, so the profiles left are still listed.
+            Assert.Equal("S-1-5-21-7-7003", VELVEREN_UserProfile.Enumerate().Cast<VELVEREN_UserProfile>().Single().SID);
 
             Assert.False(VELVEREN_UserProfile.DeleteProfile("S-1-5-21-7-9999"));
             Assert.Contains("DeleteProfile() failed", machine.Log);
