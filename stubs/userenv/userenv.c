@@ -45,6 +45,23 @@ static void unescape(char *s)
     *o = 0;
 }
 
+/* The whole of a file, to be freed; NULL when it can't be read */
+static char *readFile(const char *path)
+{
+    FILE *f = fopen(path, "r");
+    if (!f)
+    {
+        return NULL;
+    }
+    fseek(f, 0, SEEK_END);
+    long size = ftell(f);
+    rewind(f);
+    char *text = malloc(size + 1);
+    text[fread(text, 1, size, f)] = 0;
+    fclose(f);
+    return text;
+}
+
 /* Drops the Win32_UserProfile <instance> whose SID property is sid, with its line, from wmi.xml */
 static void removeInstance(const char *sid)
 {
@@ -52,17 +69,11 @@ static void removeInstance(const char *sid)
     snprintf(path, sizeof path, "%s/wmi.xml", getenv("STANDIN_ROOT"));
     /* The SID is the one property of the class whose value is a SID, with or without a type */
     snprintf(property, sizeof property, ">%s</property>", sid);
-    FILE *f = fopen(path, "r");
-    if (!f)
+    char *xml = readFile(path);
+    if (!xml)
     {
         return;
     }
-    fseek(f, 0, SEEK_END);
-    long size = ftell(f);
-    rewind(f);
-    char *xml = malloc(size + 1);
-    xml[fread(xml, 1, size, f)] = 0;
-    fclose(f);
     char *cls = strstr(xml, "<class name=\"Win32_UserProfile\">");
     char *end = cls ? strstr(cls, "</class>") : NULL;
     char *p = cls ? strcasestr(cls, property) : NULL;
@@ -78,7 +89,7 @@ static void removeInstance(const char *sid)
             start--;
         }
         stop += strncmp(stop, "\r\n", 2) ? *stop == '\n' : 2;
-        f = fopen(path, "w");
+        FILE *f = fopen(path, "w");
         fwrite(xml, 1, start - xml, f);
         fputs(stop, f);
         fclose(f);
@@ -88,7 +99,7 @@ static void removeInstance(const char *sid)
 
 int DeleteProfile(const char16_t *sid, const char16_t *profilePath, const char16_t *computerName)
 {
-    char key[4096], xml[65536] = "";
+    char key[4096];
     int n = snprintf(key, sizeof key, "%s/LocalMachine/software/microsoft/windows nt/currentversion/profilelist/",
         getenv("MONO_REGISTRY_PATH")), start = n;
     /* A SID is ASCII; Mono keeps key folders in lower case */
@@ -96,26 +107,23 @@ int DeleteProfile(const char16_t *sid, const char16_t *profilePath, const char16
     {
         key[n++] = tolower(*sid++);
     }
-    strcpy(key + n, "/values.xml");
-    FILE *f = fopen(key, "r");
-    if (f)
-    {
-        xml[fread(xml, 1, sizeof xml - 1, f)] = 0;
-        fclose(f);
-    }
     key[n] = 0;
     if (access(key, F_OK))
     {
         return 0;
     }
+    strcpy(key + n, "/values.xml");
+    char *xml = readFile(key);
+    key[n] = 0;
     /* Mono writes <value name="ProfileImagePath" type="...">PATH</value> */
-    char *v = strstr(xml, "name=\"ProfileImagePath\"");
+    char *v = xml ? strstr(xml, "name=\"ProfileImagePath\"") : NULL;
     if (v && (v = strchr(v, '>')))
     {
         *strchr(++v, '<') = 0;
         unescape(v);
         removeTree(v);
     }
+    free(xml);
     removeTree(key);
     removeInstance(key + start);
     return 1;
