@@ -1,5 +1,6 @@
 // Stand-in for the WMI provider host (WmiPrvSE) and its client, wmic.exe:
 //   wmic path CLASS get                  lists the instances of a class that installutil registered
+//   wmic path CLASS.KEY="value" get      gets one instance by its key through its [ManagementBind]
 //   wmic path CLASS call METHOD args...  calls one of its [ManagementTask] methods
 // It loads the provider's assembly from its registration, calls the [ManagementEnumerator] and
 // prints each instance's key and probe properties as Name=Value lines, a blank line between
@@ -10,6 +11,7 @@ using System.Collections;
 using System.Linq;
 using System.Management.Instrumentation;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace WmicStandIn
 {
@@ -23,8 +25,10 @@ namespace WmicStandIn
                 return 1;
             }
 
+            // An object path, CLASS.KEY="value", names one instance.
+            string[] path = args[1].Split(new[] { '.' }, 2);
             Type type;
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(DefaultManagementInstaller.RegistrationKey + "\\" + args[1]))
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(DefaultManagementInstaller.RegistrationKey + "\\" + path[0]))
             {
                 if (key == null)
                 {
@@ -34,6 +38,10 @@ namespace WmicStandIn
                 type = Assembly.LoadFrom((string)key.GetValue("Assembly")).GetType((string)key.GetValue("Type"), true);
             }
 
+            if (args[2].Equals("get", StringComparison.OrdinalIgnoreCase) && path.Length == 2)
+            {
+                return GetOne(type, path[1]);
+            }
             if (args[2].Equals("get", StringComparison.OrdinalIgnoreCase))
             {
                 return Get(type);
@@ -50,7 +58,46 @@ namespace WmicStandIn
         {
             MethodInfo enumerator = type.GetMethods(BindingFlags.Public | BindingFlags.Static)
                 .First(method => method.IsDefined(typeof(ManagementEnumeratorAttribute), false));
-            IEnumerable instances = (IEnumerable)enumerator.Invoke(null, null);
+            return Print(type, (IEnumerable)enumerator.Invoke(null, null));
+        }
+
+        // KEY="value" or KEY='value', with \\ and \" escaped as in an object path.
+        private static int GetOne(Type type, string keyValue)
+        {
+            string value = Regex.Replace(keyValue.Substring(keyValue.IndexOf('=') + 1).Trim('"', '\''), @"\\(.)", "$1");
+            object instance;
+            try
+            {
+                instance = Bind(type, value);
+            }
+            catch (InvalidCastException)
+            {
+                Console.Error.WriteLine("ERROR:\nDescription = Generic failure ");
+                return 1;
+            }
+            if (instance == null)
+            {
+                Console.Error.WriteLine("ERROR:\nDescription = Not found ");
+                return 1;
+            }
+            return Print(type, new[] { instance });
+        }
+
+        /// <summary>
+        /// Binds a key value as the host does: it is converted to the type of the [ManagementBind]
+        /// constructor's or static method's parameter, which throws InvalidCastException when a
+        /// string cannot become that type.
+        /// </summary>
+        public static object Bind(Type type, string key)
+        {
+            MethodBase bind = type.GetConstructors().Cast<MethodBase>().Concat(type.GetMethods(BindingFlags.Public | BindingFlags.Static))
+                .First(method => method.IsDefined(typeof(ManagementBindAttribute), false));
+            object[] values = { Convert.ChangeType(key, bind.GetParameters()[0].ParameterType) };
+            return bind is ConstructorInfo constructor ? constructor.Invoke(values) : bind.Invoke(null, values);
+        }
+
+        private static int Print(Type type, IEnumerable instances)
+        {
             PropertyInfo[] properties = type.GetProperties()
                 .Where(property => property.IsDefined(typeof(ManagementKeyAttribute), false) || property.IsDefined(typeof(ManagementProbeAttribute), false))
                 .OrderBy(property => property.Name, StringComparer.OrdinalIgnoreCase)

@@ -1,5 +1,6 @@
 using AdvancedInsightsWMIProv.ManagementClasses;
 using System.Linq;
+using WmicStandIn;
 using Xunit;
 
 namespace AdvancedInsightsWMIProv.Tests
@@ -30,6 +31,9 @@ namespace AdvancedInsightsWMIProv.Tests
             Assert.Equal((null, "OK.", null, "Serial ATA (SATA)"), (disks[1].HealthStatus, disks[1].OperationalStatus, disks[1].MediaType, disks[1].BusType));
             Assert.Equal(("41", null), (disks[1].Temperature, disks[1].Wear));
             Assert.Contains("PS: SUCCESS", machine.Log);
+            // A get by key gives the disk as Enumerate builds it, counters included.
+            VELVEREN_Disks bound = (VELVEREN_Disks)Program.Bind(typeof(VELVEREN_Disks), @"\\.\PHYSICALDRIVE1");
+            Assert.Equal(("HDD 1", "41"), (bound.Model, bound.Temperature));
         }
 
         [Fact]
@@ -37,8 +41,10 @@ namespace AdvancedInsightsWMIProv.Tests
         {
             StandInMachine machine = Machine().Wmi(Storage, "MSFT_PhysicalDisk", new { DeviceId = "2", HealthStatus = (ushort)0, OperationalStatus = new ushort[] { 2 }, MediaType = (ushort)3, BusType = (ushort)11 });
 
-            VELVEREN_Disks.Enumerate();
+            var disks = VELVEREN_Disks.Enumerate().Cast<VELVEREN_Disks>().ToList();
 
+            // The disk with no counter is still listed, its counters empty.
+            Assert.Equal((@"\\.\PHYSICALDRIVE2", null), (disks[2].DeviceID, disks[2].Temperature));
             Assert.Contains("PS: ERRORS OCCURED", machine.Log);
             Assert.Contains("No MSFT_StorageReliabilityCounter objects found with property 'DeviceId' equal to '2'", machine.Log);
         }

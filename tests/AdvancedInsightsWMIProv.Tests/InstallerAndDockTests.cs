@@ -90,7 +90,7 @@ namespace AdvancedInsightsWMIProv.Tests
         {
             new StandInMachine().Only(@"root\cimv2", "Win32_ComputerSystem", new { Model = "VMware7,1", DomainRole = (ushort)1 });
 
-            Assert.Null(VELVEREN_Dock.Enumerate());
+            Assert.Empty(VELVEREN_Dock.Enumerate());
         }
 
         [Fact]

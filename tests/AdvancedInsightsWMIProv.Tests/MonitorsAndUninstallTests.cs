@@ -39,6 +39,8 @@ namespace AdvancedInsightsWMIProv.Tests
         {
             File.Delete(BoundsReport);
             StandInMachine machine = Monitors(LoggedOn(new StandInMachine()));
+            // A fourth monitor lists no source modes.
+            machine.Wmi(@"root\WMI", "WMIMonitorID", new { InstanceName = @"DISPLAY\ABC0002\4_0", ManufacturerName = Ascii("ABC"), UserFriendlyName = Ascii("P1"), SerialNumberID = Ascii("1"), YearOfManufacture = (ushort)2020 });
 
             var monitors = VELVEREN_Monitors.Enumerate().Cast<VELVEREN_Monitors>().ToList();
 
@@ -52,15 +54,18 @@ namespace AdvancedInsightsWMIProv.Tests
             Assert.Equal(("True", "1920", "1080", "Display 0"), (monitors[0].Primary, monitors[0].BoundRight, monitors[0].BoundBottom, monitors[0].DeviceName));
             Assert.Equal(("False", "1280"), (monitors[1].Primary, monitors[1].BoundRight));
             Assert.Null(monitors[2].BoundRight);
+            Assert.Equal(("P1", null, null), (monitors[3].Model, monitors[3].ResolutionHorizontal, monitors[3].ResolutionVertical));
         }
 
         [Fact]
         public void Monitors_with_nobody_logged_on_are_listed_without_bounds()
         {
-            File.Delete(BoundsReport);
+            // No session has made the UserData folder either.
+            Directory.Delete(StandInMachine.UserData, true);
             StandInMachine machine = Monitors(new StandInMachine().Wmi(@"root\cimv2", "Win32_Process", null));
 
             var monitors = VELVEREN_Monitors.Enumerate().Cast<VELVEREN_Monitors>().ToList();
+            Directory.CreateDirectory(StandInMachine.UserData);
 
             Assert.Equal(3, monitors.Count);
             Assert.All(monitors, m => Assert.Null(m.BoundRight));

@@ -64,5 +64,20 @@ namespace AdvancedInsightsWMIProv.Tests
             Assert.DoesNotContain("Redisabling", machine.Log);
             Assert.Contains(MU, File.ReadAllText(Path.Combine(machine.Root, "wua/services.xml")));
         }
+
+        [Fact]
+        public void Updates_are_listed_when_the_event_log_cannot_be_read_and_a_hotfix_has_no_date()
+        {
+            StandInMachine machine = Machine($"<Service ServiceID='{MU}' Name='Microsoft Update' IsRegisteredWithAU='true'/>")
+                .Wmi(@"root\cimv2", "Win32_QuickFixEngineering", new { HotFixID = "KB5034123" });
+            machine.Write("winevt/System.xml", "<Events>");
+
+            var updates = VELVEREN_Updates.Enumerate().Cast<VELVEREN_Updates>().ToList();
+
+            Assert.Equal(3, updates.Count);
+            // With no install events, the hotfix is asked, and it has no InstalledOn.
+            Assert.Null(updates[0].InstalledOn);
+            Assert.Contains("Failed to collect Update install events", machine.Log);
+        }
     }
 }

@@ -3,6 +3,7 @@ using Microsoft.Win32;
 using System;
 using System.IO;
 using System.Linq;
+using WmicStandIn;
 using Xunit;
 
 namespace AdvancedInsightsWMIProv.Tests
@@ -33,6 +34,8 @@ namespace AdvancedInsightsWMIProv.Tests
             // The hive it loaded is unloaded again; the one that was loaded stays.
             Assert.False(Directory.Exists(Path.Combine(StandInMachine.RegistryRoot, "Users", "s-1-5-21-9-9001")));
             Assert.True(Directory.Exists(Path.Combine(StandInMachine.RegistryRoot, "Users", "s-1-5-19")));
+            // A get by key finds the app by its InstallLocation.
+            Assert.Equal("Woodgrove Chat", ((VELVEREN_UserApps)Program.Bind(typeof(VELVEREN_UserApps), "/opt/chat")).DisplayName);
         }
 
         // InstallLocation falls back to BundleCachePath, then to DisplayIcon's folder.

@@ -1,5 +1,6 @@
 using AdvancedInsightsWMIProv.ManagementClasses;
 using System.Linq;
+using WmicStandIn;
 using Xunit;
 
 namespace AdvancedInsightsWMIProv.Tests
@@ -26,6 +27,8 @@ namespace AdvancedInsightsWMIProv.Tests
             Assert.Equal(("Wi-Fi-guid", description, "a4:b1:c1:22:33:44", "connected", "Contoso", "802.11ax"), (wifi.GUID, wifi.Description, wifi.PhysicalAddress, wifi.State, wifi.SSID, wifi.RadioType));
             Assert.Equal(("WPA2-Personal", "CCMP", "Auto Connect", "5 GHz", "44", "92%"), (wifi.Authentication, wifi.Cipher, wifi.ConnectionMode, wifi.Band, wifi.Channel, wifi.Signal));
             Assert.Equal("22.250.1.2", wifi.DriverVersion);
+            // A get by key finds the interface by its GUID.
+            Assert.Equal(description, ((VELVEREN_WifiInterface)Program.Bind(typeof(VELVEREN_WifiInterface), "Wi-Fi-guid")).Description);
         }
 
         // Several interfaces are split on the Name label; the header block before the first has no

@@ -40,6 +40,8 @@ namespace AdvancedInsightsWMIProv.Helper
                 mo.Dispose();
                 return true;
             }
+            mbs.Dispose();
+            mo.Dispose();
             return false;
         }
     }

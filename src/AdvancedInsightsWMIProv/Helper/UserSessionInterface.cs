@@ -62,8 +62,8 @@ namespace AdvancedInsightsWMIProv.Helper
 
         private static string ResolveUSessionInvPath()
         {
-            string regExtensionPath = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\RallaTix\Inventory Extensions").GetValue("Path") as string;
-            string usessionInvPath = Path.Combine(regExtensionPath, "USessionInv.exe");
+            string regExtensionPath = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\RallaTix\Inventory Extensions")?.GetValue("Path") as string;
+            string usessionInvPath = regExtensionPath == null ? null : Path.Combine(regExtensionPath, "USessionInv.exe");
             return File.Exists(usessionInvPath) ? usessionInvPath : null;
         }
 
@@ -130,6 +130,10 @@ namespace AdvancedInsightsWMIProv.Helper
         public static void RunInventory<T>(bool wait = true)
         {
             string path = ResolveUSessionInvPath();
+            if (path == null)
+            {
+                return;
+            }
 
             using (var process = new Process())
             {
@@ -143,14 +147,15 @@ namespace AdvancedInsightsWMIProv.Helper
                 process.Start();
                 process.BeginOutputReadLine();
 
-                string errorOutput = process.StandardError.ReadToEnd();
+                // Without wait the helper is left running, so its errors and exit code are not read.
+                string errorOutput = wait ? process.StandardError.ReadToEnd() : null;
 
                 if (wait)
                 {
                     process.WaitForExit();
                 }
 
-                if (process.ExitCode != 0 && !String.IsNullOrEmpty(errorOutput))
+                if (wait && process.ExitCode != 0 && !String.IsNullOrEmpty(errorOutput))
                 {
                     CMLogEntryWriter.WriteCMLogEntry($"USessionInv.exe error: {errorOutput}", "3");
                 }
@@ -165,7 +170,8 @@ namespace AdvancedInsightsWMIProv.Helper
 
         public static List<T> GetXMLReport<T>()
         {
-            string xmlPath = Path.Combine(ResolveUserDatapath(), typeof(T).Name + ".xml");
+            string userDataPath = ResolveUserDatapath();
+            string xmlPath = userDataPath == null ? null : Path.Combine(userDataPath, typeof(T).Name + ".xml");
 
             if (File.Exists(xmlPath))
             {

@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Management.Instrumentation;
 using System.Xml.Serialization;
 using XMLClass;
@@ -19,13 +20,22 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         private readonly Battery battery;
 
 
-        [ManagementBind]
         public VELVEREN_Batteries
         (
             [ManagementName("BatteryID")] XMLClass.Battery batt
         )
         {
             battery = batt;
+        }
+
+        /// <summary>
+        /// Gets one instance by its key, as the host does for a get: the instance that Enumerate
+        /// builds for that BatteryID, or null when there is none.
+        /// </summary>
+        [ManagementBind]
+        public static VELVEREN_Batteries GetInstance([ManagementName("BatteryID")] string batteryID)
+        {
+            return Enumerate()?.Cast<VELVEREN_Batteries>().FirstOrDefault(instance => string.Equals(instance.BatteryID, batteryID, StringComparison.OrdinalIgnoreCase));
         }
 
         [ManagementKey]
@@ -99,10 +109,10 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
                 double fullChargeCapacity = Convert.ToDouble(battery.FullChargeCapacity);
                 double designCapacity = Convert.ToDouble(battery.DesignCapacity);
                 // e.g. 45000 full charge over 50000 design gives 90. A design of 0 yields infinity
-                // or NaN rather than an exception.
+                // or, with a full charge of 0 too, NaN, which gives no health.
                 double health = fullChargeCapacity / designCapacity * 100;
                 // Clamped to 100 because a new battery can report more than its design capacity.
-                return health > 100 ? "100" : ((int)Math.Round(health)).ToString();
+                return health > 100 ? "100" : double.IsNaN(health) ? null : ((int)Math.Round(health)).ToString();
             }
         }
 
@@ -112,10 +122,9 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         {
             List<VELVEREN_Batteries> battList = new List<VELVEREN_Batteries>();
 
-            // Virtual machines return null rather than an empty list, as does an unresolved data
-            // path below.
+            // Virtual machines return the empty list; an unresolved data path below returns null.
             if (ClientChecks.CheckForVM())
-                { return null; }
+                { return battList; }
 
             try
             {

@@ -58,9 +58,8 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
                 CMLogEntryWriter.WriteCMLogEntry("****************************** VELVEREN_BrowserExtension", "1");
                 // Inventory is run first so the XML report read next reflects the current state.
                 UserSessionInterface.RunInventory<VELVEREN_BrowserExtension>(true);
-                // If this throws, the empty list created earlier is returned, so Count below is
-                // safe.
-                manifestList = UserSessionInterface.GetXMLReport<VELVEREN_BrowserExtension>();
+                // If this throws or finds no report, the list is empty, so Count below is safe.
+                manifestList = UserSessionInterface.GetXMLReport<VELVEREN_BrowserExtension>() ?? new List<VELVEREN_BrowserExtension>();
             }
             catch (Exception ex)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Management;
 using System.Management.Automation;
 using System.Management.Instrumentation;
@@ -14,10 +15,19 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
     [ManagementEntity()]
     public class VELVEREN_Disks
     {
-        [ManagementBind()]
         public VELVEREN_Disks([ManagementName("DeviceID")] ManagementObject key)
         {
             disk = key;
+        }
+
+        /// <summary>
+        /// Gets one instance by its key, as the host does for a get: the instance that Enumerate
+        /// builds for that disk, counters included, or null when there is none.
+        /// </summary>
+        [ManagementBind]
+        public static VELVEREN_Disks GetInstance([ManagementName("DeviceID")] string deviceID)
+        {
+            return Enumerate().Cast<VELVEREN_Disks>().FirstOrDefault(instance => string.Equals(instance.DeviceID, deviceID, StringComparison.OrdinalIgnoreCase));
         }
 
         // Regular properties
@@ -213,11 +223,10 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         public static System.Collections.IEnumerable Enumerate()
         {
             List<VELVEREN_Disks> Disks = new List<VELVEREN_Disks>();
-            // On a virtual machine nothing is logged, and the method returns null rather than an
-            // empty list.
+            // On a virtual machine nothing is logged, and the method returns the empty list.
             if (Helper.ClientChecks.CheckForVM())
             {
-                return null;
+                return Disks;
             }
             try
             {
@@ -252,11 +261,10 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
                 {
                     foreach (ManagementObject obj in searcher.Get())
                     {
-                        // Find returns null when no counter carries this DeviceId. The next line
-                        // then throws, which drops to the catch and keeps only the disks added so
-                        // far.
+                        // Find returns null when no counter carries this DeviceId. The disk is then
+                        // listed with its counters left null.
                         PSObject disk = disks.Find(disk => disk.Properties["DeviceId"].Value.ToString() == (string)obj.GetPropertyValue("DeviceId"));
-                        Disks.Add(new VELVEREN_Disks(obj) { FlushLatencyMax = disk.Properties["FlushLatencyMax"]?.Value?.ToString(), PowerOnHours = disk.Properties["PowerOnHours"]?.Value?.ToString(), ReadErrorsTotal = disk.Properties["ReadErrorsTotal"]?.Value?.ToString(), ReadLatencyMax = disk.Properties["ReadLatencyMax"]?.Value?.ToString(), Temperature = disk.Properties["Temperature"]?.Value?.ToString(), TemperatureMax = disk.Properties["TemperatureMax"]?.Value?.ToString(), Wear = disk.Properties["Wear"]?.Value?.ToString(), WriteErrorsTotal = disk.Properties["WriteErrorsTotal"]?.Value?.ToString(), WriteLatencyMax = disk.Properties["WriteLatencyMax"]?.Value?.ToString(), });
+                        Disks.Add(new VELVEREN_Disks(obj) { FlushLatencyMax = disk?.Properties["FlushLatencyMax"]?.Value?.ToString(), PowerOnHours = disk?.Properties["PowerOnHours"]?.Value?.ToString(), ReadErrorsTotal = disk?.Properties["ReadErrorsTotal"]?.Value?.ToString(), ReadLatencyMax = disk?.Properties["ReadLatencyMax"]?.Value?.ToString(), Temperature = disk?.Properties["Temperature"]?.Value?.ToString(), TemperatureMax = disk?.Properties["TemperatureMax"]?.Value?.ToString(), Wear = disk?.Properties["Wear"]?.Value?.ToString(), WriteErrorsTotal = disk?.Properties["WriteErrorsTotal"]?.Value?.ToString(), WriteLatencyMax = disk?.Properties["WriteLatencyMax"]?.Value?.ToString(), });
                     }
                 }
             }

@@ -48,7 +48,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
 
             // On a virtual machine nothing is enumerated; no dock can be attached to one.
             if (ClientChecks.CheckForVM())
-                return null;
+                return new List<VELVEREN_Dock>();
 
             List<VELVEREN_Dock> dock = new List<VELVEREN_Dock>();
 

@@ -13,7 +13,6 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
     [ManagementEntity()]
     public class VELVEREN_LocalGroups
     {
-        [ManagementBind()]
         public VELVEREN_LocalGroups([ManagementName("GroupName")] DirectoryEntry group)
         {
             // Members holds only user accounts and GroupMembers holds only nested groups. Other
@@ -21,6 +20,16 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
             GroupName = group.Name;
             Members = GetMembers(group, "User");
             GroupMembers = GetMembers(group, "Group");
+        }
+
+        /// <summary>
+        /// Gets one instance by its key, as the host does for a get: the instance that Enumerate
+        /// builds for that GroupName, or null when there is none.
+        /// </summary>
+        [ManagementBind]
+        public static VELVEREN_LocalGroups GetInstance([ManagementName("GroupName")] string groupName)
+        {
+            return Enumerate()?.Cast<VELVEREN_LocalGroups>().FirstOrDefault(instance => string.Equals(instance.GroupName, groupName, StringComparison.OrdinalIgnoreCase));
         }
 
 
@@ -53,7 +62,10 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
                     // entries are kept.
                     foreach (DirectoryEntry group in localMachine.Children.Cast<DirectoryEntry>().Where(entry => entry.SchemaClassName == "Group"))
                     {
-                        localGroups.Add(new VELVEREN_LocalGroups(group));
+                        using (group)
+                        {
+                            localGroups.Add(new VELVEREN_LocalGroups(group));
+                        }
                     }
                 }
             }

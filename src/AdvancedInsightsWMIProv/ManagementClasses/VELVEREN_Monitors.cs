@@ -30,7 +30,6 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
         /// For monitor
         /// </summary>
         /// <param name="obj"></param>
-        [ManagementBind]
         public VELVEREN_Monitors([ManagementName("InstanceName")] ManagementObject obj)
         {
             monitor = obj;
@@ -44,10 +43,21 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
             using (var searcher = new ManagementObjectSearcher(@"\\.\root\WMI", "SELECT * FROM WmiMonitorListedSupportedSourceModes WHERE InstanceName='" + instanceName.Replace(@"\", @"\\") + "'"))
             {   
                 var mObject = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
-                var oValue = mObject.GetPropertyValue("MonitorSourceModes");
+                // A monitor with no listed source modes keeps a null array and no resolution.
+                var oValue = mObject?.GetPropertyValue("MonitorSourceModes");
                 this.monitorSourceModesArray = (ManagementBaseObject[])oValue;
             }
 
+        }
+
+        /// <summary>
+        /// Gets one instance by its key, as the host does for a get: the instance that Enumerate
+        /// builds for that InstanceName, or null when there is none.
+        /// </summary>
+        [ManagementBind]
+        public static VELVEREN_Monitors GetInstance([ManagementName("InstanceName")] string instanceName)
+        {
+            return Enumerate().Cast<VELVEREN_Monitors>().FirstOrDefault(instance => string.Equals(instance.InstanceName, instanceName, StringComparison.OrdinalIgnoreCase));
         }
 
 
@@ -357,7 +367,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
             get
             {
                 // The largest horizontal active pixel count among all listed source modes.
-                return (from ManagementBaseObject mode in this.monitorSourceModesArray.OfType<ManagementBaseObject>()
+                return this.monitorSourceModesArray == null ? null : (from ManagementBaseObject mode in this.monitorSourceModesArray.OfType<ManagementBaseObject>()
                         select Convert.ToUInt16(mode.GetPropertyValue("horizontalactivepixels")))
                             .Max().ToString();
             }
@@ -375,7 +385,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
             {
                 // The largest vertical active pixel count among all listed source modes. It may
                 // come from a different mode than the horizontal maximum.
-                return (from ManagementBaseObject mode in this.monitorSourceModesArray.OfType<ManagementBaseObject>()
+                return this.monitorSourceModesArray == null ? null : (from ManagementBaseObject mode in this.monitorSourceModesArray.OfType<ManagementBaseObject>()
                         select Convert.ToUInt16(mode.GetPropertyValue("verticalactivepixels")))
                             .Max().ToString();
 
@@ -428,7 +438,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
                 // Virtual machines are not enumerated.
                 if (ClientChecks.CheckForVM())
                 {
-                    return null;
+                    return monitors;
                 }
 
 

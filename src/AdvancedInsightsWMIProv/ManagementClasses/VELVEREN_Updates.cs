@@ -50,13 +50,22 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         /// For UpdateID
         /// </summary>
         /// <param name="mUpdate"></param>
-        [ManagementBind]
         public VELVEREN_Updates([ManagementName("UpdateId")] WUApiLib.IUpdate mUpdate)
 		{
 
             // The property getters read this object directly, so every probe depends on it being
             // set.
             this.mUpdate = mUpdate;
+        }
+
+        /// <summary>
+        /// Gets one instance by its key, as the host does for a get: the instance that Enumerate
+        /// builds for that UpdateId, or null when there is none.
+        /// </summary>
+        [ManagementBind]
+        public static VELVEREN_Updates GetInstance([ManagementName("UpdateId")] string updateId)
+        {
+            return Enumerate().Cast<VELVEREN_Updates>().FirstOrDefault(instance => string.Equals(instance.UpdateId, updateId, StringComparison.OrdinalIgnoreCase));
         }
 
 
@@ -207,11 +216,15 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
                 if (mUpdate.KBArticleIDs.Count > 0)
                 {
 
-                    ManagementObjectSearcher osearch = new ManagementObjectSearcher(@"\\.\root\cimv2", "SELECT * FROM Win32_QuickFixEngineering WHERE HotFixID='KB" + mUpdate.KBArticleIDs[0] + "'");
-                    ManagementObject result = osearch.Get().Cast<ManagementObject>().FirstOrDefault();
-                    if (result != null)
+                    using (ManagementObjectSearcher osearch = new ManagementObjectSearcher(@"\\.\root\cimv2", "SELECT * FROM Win32_QuickFixEngineering WHERE HotFixID='KB" + mUpdate.KBArticleIDs[0] + "'"))
+                    using (ManagementObjectCollection results = osearch.Get())
                     {
-                        return result.GetPropertyValue("InstalledOn").ToString();
+                        ManagementObject result = results.Cast<ManagementObject>().FirstOrDefault();
+                        if (result != null)
+                        {
+                            // A hotfix with an empty InstalledOn gives no date.
+                            return result.GetPropertyValue("InstalledOn")?.ToString();
+                        }
                     }
 
                 }
@@ -272,8 +285,8 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
                 CMLogEntryWriter.WriteCMLogEntry("****************************** VELVEREN_Updates" , "1");
 
                 // Loads the install events before the search, because the InstalledOn probes read
-                // this list.
-                GlobalUpdateEvents.Events.AddRange(getUpdateEvents());
+                // this list. Each run replaces the last run's events; an unreadable log gives none.
+                GlobalUpdateEvents.Events = getUpdateEvents() ?? new List<EventData>();
 
                 bool enabledMU = false;
                 //Enable Microsoft Update if not enabled

@@ -18,10 +18,19 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
     {
         private UserAppReg userApp;
 
-        [ManagementBind]
         public VELVEREN_UserApps([ManagementName("InstallLocation")] UserAppReg key)
         {
             userApp = key;
+        }
+
+        /// <summary>
+        /// Gets one instance by its key, as the host does for a get: the instance that Enumerate
+        /// builds for that InstallLocation, or null when there is none.
+        /// </summary>
+        [ManagementBind]
+        public static VELVEREN_UserApps GetInstance([ManagementName("InstallLocation")] string installLocation)
+        {
+            return Enumerate().Cast<VELVEREN_UserApps>().FirstOrDefault(instance => string.Equals(instance.InstallLocation, installLocation, StringComparison.OrdinalIgnoreCase));
         }
 
         [ManagementKey]
@@ -160,8 +169,9 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
                         userName = sid; // Fallback to SID if translation fails
                     }
 
-                    // Check if hive is not loaded
-                    if (user["Loaded"] as string != "True")
+                    // Check if hive is not loaded; only a hive loaded here is unloaded below
+                    bool hiveLoaded = Convert.ToBoolean(user["Loaded"]);
+                    if (!hiveLoaded)
                         RegistryMapper.HiveLoader("LOAD", sid, user["LocalPath"] as string);
 
                     using (var uninstallKey = Registry.Users.OpenSubKey(@$"{sid}\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
@@ -183,7 +193,8 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
                         }
                     }
 
-                    RegistryMapper.HiveLoader("UNLOAD", sid);
+                    if (!hiveLoaded)
+                        RegistryMapper.HiveLoader("UNLOAD", sid);
                 }
             }
             catch (Exception ex)

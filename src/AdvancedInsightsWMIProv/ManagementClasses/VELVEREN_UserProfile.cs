@@ -20,15 +20,24 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
     {
 
         /// <summary>
-        /// Bind constructor ignores the SID it receives, so a bound instance has every property
-        /// null.
+        /// This constructor ignores the SID it receives, so an instance built with it has every
+        /// property null.
         /// </summary>
-        [ManagementBind]
         public VELVEREN_UserProfile
         (
             [ManagementName("SID")] string Sid
         )
         { }
+
+        /// <summary>
+        /// Gets one instance by its key, as the host does for a get: the instance that Enumerate
+        /// builds for that SID, or null when there is none.
+        /// </summary>
+        [ManagementBind]
+        public static VELVEREN_UserProfile GetInstance([ManagementName("SID")] string sid)
+        {
+            return Enumerate().Cast<VELVEREN_UserProfile>().FirstOrDefault(instance => string.Equals(instance.SID, sid, StringComparison.OrdinalIgnoreCase));
+        }
 
         public VELVEREN_UserProfile()
         { }
@@ -149,15 +158,20 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         private static long GetDirSize(DirectoryInfo folder)
         {
             long totsize = 0L;
-            // Any unreadable folder throws here and aborts sizing for the entire enumeration via
-            // the outer catch.
-            foreach (FileInfo file in folder.GetFiles())
+            // An unreadable folder counts as empty, so sizing goes on with the rest.
+            try
             {
-                totsize += file.Length;
+                foreach (FileInfo file in folder.GetFiles())
+                {
+                    totsize += file.Length;
+                }
+                foreach (DirectoryInfo subdir in folder.GetDirectories().Where(dir => !dir.Attributes.HasFlag(FileAttributes.ReparsePoint)).ToArray())
+                {
+                    totsize += GetDirSize(subdir);
+                }
             }
-            foreach (DirectoryInfo subdir in folder.GetDirectories().Where(dir => !dir.Attributes.HasFlag(FileAttributes.ReparsePoint)).ToArray())
+            catch (UnauthorizedAccessException)
             {
-                totsize += GetDirSize(subdir);
             }
             return totsize;
         }

@@ -21,10 +21,9 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         private readonly Dictionary<string, string> interfaceInfo;
         
         /// <summary>
-        /// The bound dictionary comes from the WMI key; property lookups depend on it holding the
-        /// parsed field names.
+        /// The dictionary holds one interface's netsh fields; property lookups depend on it holding
+        /// the parsed field names.
         /// </summary>
-        [ManagementBind]
         public VELVEREN_WifiInterface
         (
             [ManagementName("Guid")] Dictionary<string, string> wifiInterface
@@ -32,6 +31,16 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         )
         {
             interfaceInfo = wifiInterface;
+        }
+
+        /// <summary>
+        /// Gets one instance by its key, as the host does for a get: the instance that Enumerate
+        /// builds for that GUID, or null when there is none.
+        /// </summary>
+        [ManagementBind]
+        public static VELVEREN_WifiInterface GetInstance([ManagementName("Guid")] string guid)
+        {
+            return Enumerate().Cast<VELVEREN_WifiInterface>().FirstOrDefault(instance => string.Equals(instance.GUID, guid, StringComparison.OrdinalIgnoreCase));
         }
 
         [ManagementKey]
@@ -198,12 +207,14 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
             {
                 string deviceName = this.Description?.Replace("\\", "\\\\").Replace("'", "\\'");
                 string query = $"SELECT * FROM Win32_PnPSignedDriver WHERE DeviceName = '{deviceName}'";
-                var WmiQuery = new ManagementObjectSearcher(query);
-
-                // Only the first matching signed driver is used; returns null when none match or
-                // Description is null.
-                ManagementObject driver = WmiQuery.Get().Cast<ManagementObject>().FirstOrDefault();
-                return driver?["DriverVersion"] as string;
+                using (var WmiQuery = new ManagementObjectSearcher(query))
+                using (ManagementObjectCollection drivers = WmiQuery.Get())
+                {
+                    // Only the first matching signed driver is used; returns null when none match or
+                    // Description is null.
+                    ManagementObject driver = drivers.Cast<ManagementObject>().FirstOrDefault();
+                    return driver?["DriverVersion"] as string;
+                }
             }
         }
 
