@@ -38,13 +38,9 @@ namespace WmicStandIn
                 type = Assembly.LoadFrom((string)key.GetValue("Assembly")).GetType((string)key.GetValue("Type"), true);
             }
 
-            if (args[2].Equals("get", StringComparison.OrdinalIgnoreCase) && path.Length == 2)
-            {
-                return GetOne(type, path[1]);
-            }
             if (args[2].Equals("get", StringComparison.OrdinalIgnoreCase))
             {
-                return Get(type);
+                return path.Length == 2 ? GetOne(type, path[1]) : Get(type);
             }
             if (args[2].Equals("call", StringComparison.OrdinalIgnoreCase) && args.Length > 3)
             {

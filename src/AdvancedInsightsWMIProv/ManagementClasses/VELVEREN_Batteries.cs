@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Management.Instrumentation;
 using System.Xml.Serialization;
 using XMLClass;
@@ -35,7 +34,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         [ManagementBind]
         public static VELVEREN_Batteries GetInstance([ManagementName("BatteryID")] string batteryID)
         {
-            return Enumerate()?.Cast<VELVEREN_Batteries>().FirstOrDefault(instance => string.Equals(instance.BatteryID, batteryID, StringComparison.OrdinalIgnoreCase));
+            return Helper.ManagementKeys.Find<VELVEREN_Batteries>(Enumerate(), instance => instance.BatteryID, batteryID);
         }
 
         [ManagementKey]

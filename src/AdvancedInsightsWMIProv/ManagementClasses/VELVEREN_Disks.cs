@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Management;
 using System.Management.Automation;
 using System.Management.Instrumentation;
@@ -27,7 +26,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         [ManagementBind]
         public static VELVEREN_Disks GetInstance([ManagementName("DeviceID")] string deviceID)
         {
-            return Enumerate().Cast<VELVEREN_Disks>().FirstOrDefault(instance => string.Equals(instance.DeviceID, deviceID, StringComparison.OrdinalIgnoreCase));
+            return Helper.ManagementKeys.Find<VELVEREN_Disks>(Enumerate(), instance => instance.DeviceID, deviceID);
         }
 
         // Regular properties

@@ -29,7 +29,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         [ManagementBind]
         public static VELVEREN_LocalGroups GetInstance([ManagementName("GroupName")] string groupName)
         {
-            return Enumerate()?.Cast<VELVEREN_LocalGroups>().FirstOrDefault(instance => string.Equals(instance.GroupName, groupName, StringComparison.OrdinalIgnoreCase));
+            return Helper.ManagementKeys.Find<VELVEREN_LocalGroups>(Enumerate(), instance => instance.GroupName, groupName);
         }
 
 

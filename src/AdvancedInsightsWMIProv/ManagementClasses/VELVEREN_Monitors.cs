@@ -57,7 +57,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
         [ManagementBind]
         public static VELVEREN_Monitors GetInstance([ManagementName("InstanceName")] string instanceName)
         {
-            return Enumerate().Cast<VELVEREN_Monitors>().FirstOrDefault(instance => string.Equals(instance.InstanceName, instanceName, StringComparison.OrdinalIgnoreCase));
+            return Helper.ManagementKeys.Find<VELVEREN_Monitors>(Enumerate(), instance => instance.InstanceName, instanceName);
         }
 
 

@@ -65,7 +65,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         [ManagementBind]
         public static VELVEREN_Updates GetInstance([ManagementName("UpdateId")] string updateId)
         {
-            return Enumerate().Cast<VELVEREN_Updates>().FirstOrDefault(instance => string.Equals(instance.UpdateId, updateId, StringComparison.OrdinalIgnoreCase));
+            return Helper.ManagementKeys.Find<VELVEREN_Updates>(Enumerate(), instance => instance.UpdateId, updateId);
         }
 
 

@@ -30,7 +30,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         [ManagementBind]
         public static VELVEREN_UserApps GetInstance([ManagementName("InstallLocation")] string installLocation)
         {
-            return Enumerate().Cast<VELVEREN_UserApps>().FirstOrDefault(instance => string.Equals(instance.InstallLocation, installLocation, StringComparison.OrdinalIgnoreCase));
+            return Helper.ManagementKeys.Find<VELVEREN_UserApps>(Enumerate(), instance => instance.InstallLocation, installLocation);
         }
 
         [ManagementKey]

@@ -36,7 +36,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         [ManagementBind]
         public static VELVEREN_UserProfile GetInstance([ManagementName("SID")] string sid)
         {
-            return Enumerate().Cast<VELVEREN_UserProfile>().FirstOrDefault(instance => string.Equals(instance.SID, sid, StringComparison.OrdinalIgnoreCase));
+            return Helper.ManagementKeys.Find<VELVEREN_UserProfile>(Enumerate(), instance => instance.SID, sid);
         }
 
         public VELVEREN_UserProfile()

@@ -40,7 +40,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
         [ManagementBind]
         public static VELVEREN_WifiInterface GetInstance([ManagementName("Guid")] string guid)
         {
-            return Enumerate().Cast<VELVEREN_WifiInterface>().FirstOrDefault(instance => string.Equals(instance.GUID, guid, StringComparison.OrdinalIgnoreCase));
+            return Helper.ManagementKeys.Find<VELVEREN_WifiInterface>(Enumerate(), instance => instance.GUID, guid);
         }
 
         [ManagementKey]
