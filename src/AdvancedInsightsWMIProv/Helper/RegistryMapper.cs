@@ -14,12 +14,12 @@ namespace AdvancedInsightsWMIProv.Helper
         {
             T obj = new T();
 
-            string[] subKeyNames = key.GetValueNames();
+            string[] valueNames = key.GetValueNames();
 
             PropertyInfo[] properties = typeof(T).GetProperties();
             foreach (var prop in properties)
             {
-                if (subKeyNames.Contains(prop.Name))
+                if (valueNames.Contains(prop.Name))
                 {
                     prop.SetValue(obj, key.GetValue(prop.Name).ToString());
                 }
@@ -34,14 +34,14 @@ namespace AdvancedInsightsWMIProv.Helper
 
             if (key != null)
             {
-                var keyNames = key.GetValueNames();
+                var valueNames = key.GetValueNames();
 
-                foreach (var keyName in keyNames)
+                foreach (var valueName in valueNames)
                 {
 
-                    if (key.GetValue(keyName) is string keyValue)
+                    if (key.GetValue(valueName) is string value)
                     {
-                        attributes[keyName] = keyValue;
+                        attributes[valueName] = value;
                     }
                 }
             }
