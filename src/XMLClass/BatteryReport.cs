@@ -20,7 +20,7 @@ namespace XMLClass
         public SystemInformation SystemInformation { get; set; }
 
         [XmlElementAttribute(ElementName = "Batteries")]
-        public VELVEREN_Batteries Batteries { get; set; }
+        public Batteries Batteries { get; set; }
     }
 
     public class ReportInformation
@@ -83,10 +83,9 @@ namespace XMLClass
     }
 
     /// <summary>
-    /// Named VELVEREN_Batteries but lives in XMLClass, separate from the management class of the
-    /// same short name.
+    /// The report's Batteries element.
     /// </summary>
-    public class VELVEREN_Batteries
+    public class Batteries
     {
         /// <summary>
         /// Repeated Battery elements are collected directly into this list with no wrapper element
