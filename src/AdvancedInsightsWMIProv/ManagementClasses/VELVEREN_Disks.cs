@@ -231,14 +231,14 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
             {
                 Helper.CMLogEntryWriter.WriteCMLogEntry("****************************** VELVEREN_Disks", "1");
 
-                List<PSObject> disks = new List<PSObject>();
+                List<PSObject> counters = new List<PSObject>();
 
                 using (PowerShell ps = PowerShell.Create())
                 {
                     // Pipes every physical disk into Get-StorageReliabilityCounter. The resulting
                     // counter objects are matched back to disks by DeviceId below.
                     ps.AddCommand("Get-PhysicalDisk").AddCommand("Get-StorageReliabilityCounter");
-                    disks.AddRange(ps.Invoke());
+                    counters.AddRange(ps.Invoke());
 
                     // Pipeline errors do not throw. They are only logged, and whatever results
                     // came back are still used.
@@ -262,8 +262,8 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
                     {
                         // Find returns null when no counter carries this DeviceId. The disk is then
                         // listed with its counters left null.
-                        PSObject disk = disks.Find(disk => disk.Properties["DeviceId"].Value.ToString() == (string)obj.GetPropertyValue("DeviceId"));
-                        Disks.Add(new VELVEREN_Disks(obj) { FlushLatencyMax = disk?.Properties["FlushLatencyMax"]?.Value?.ToString(), PowerOnHours = disk?.Properties["PowerOnHours"]?.Value?.ToString(), ReadErrorsTotal = disk?.Properties["ReadErrorsTotal"]?.Value?.ToString(), ReadLatencyMax = disk?.Properties["ReadLatencyMax"]?.Value?.ToString(), Temperature = disk?.Properties["Temperature"]?.Value?.ToString(), TemperatureMax = disk?.Properties["TemperatureMax"]?.Value?.ToString(), Wear = disk?.Properties["Wear"]?.Value?.ToString(), WriteErrorsTotal = disk?.Properties["WriteErrorsTotal"]?.Value?.ToString(), WriteLatencyMax = disk?.Properties["WriteLatencyMax"]?.Value?.ToString(), });
+                        PSObject counter = counters.Find(candidate => candidate.Properties["DeviceId"].Value.ToString() == (string)obj.GetPropertyValue("DeviceId"));
+                        Disks.Add(new VELVEREN_Disks(obj) { FlushLatencyMax = counter?.Properties["FlushLatencyMax"]?.Value?.ToString(), PowerOnHours = counter?.Properties["PowerOnHours"]?.Value?.ToString(), ReadErrorsTotal = counter?.Properties["ReadErrorsTotal"]?.Value?.ToString(), ReadLatencyMax = counter?.Properties["ReadLatencyMax"]?.Value?.ToString(), Temperature = counter?.Properties["Temperature"]?.Value?.ToString(), TemperatureMax = counter?.Properties["TemperatureMax"]?.Value?.ToString(), Wear = counter?.Properties["Wear"]?.Value?.ToString(), WriteErrorsTotal = counter?.Properties["WriteErrorsTotal"]?.Value?.ToString(), WriteLatencyMax = counter?.Properties["WriteLatencyMax"]?.Value?.ToString(), });
                     }
                 }
             }
