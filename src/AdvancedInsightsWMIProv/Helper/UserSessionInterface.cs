@@ -41,7 +41,7 @@ namespace AdvancedInsightsWMIProv.Helper
                     foreach (ManagementObject process in processes)
                     {
                         string[] argList = new string[2];
-                        process.InvokeMethod("GetOwner", (object[])argList);
+                        process.InvokeMethod("GetOwner", argList);
                         string userName = argList[1] + "\\" + argList[0];
 
                         if (!users.Contains(userName))

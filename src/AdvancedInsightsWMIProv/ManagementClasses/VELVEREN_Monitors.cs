@@ -44,8 +44,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
             {   
                 var mObject = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
                 // A monitor with no listed source modes keeps a null array and no resolution.
-                var oValue = mObject?.GetPropertyValue("MonitorSourceModes");
-                this.monitorSourceModesArray = (ManagementBaseObject[])oValue;
+                this.monitorSourceModesArray = (ManagementBaseObject[])mObject?.GetPropertyValue("MonitorSourceModes");
             }
 
         }
@@ -367,7 +366,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
             get
             {
                 // The largest horizontal active pixel count among all listed source modes.
-                return this.monitorSourceModesArray == null ? null : (from ManagementBaseObject mode in this.monitorSourceModesArray.OfType<ManagementBaseObject>()
+                return this.monitorSourceModesArray == null ? null : (from mode in this.monitorSourceModesArray.OfType<ManagementBaseObject>()
                         select Convert.ToUInt16(mode.GetPropertyValue("horizontalactivepixels")))
                             .Max().ToString();
             }
@@ -385,7 +384,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
             {
                 // The largest vertical active pixel count among all listed source modes. It may
                 // come from a different mode than the horizontal maximum.
-                return this.monitorSourceModesArray == null ? null : (from ManagementBaseObject mode in this.monitorSourceModesArray.OfType<ManagementBaseObject>()
+                return this.monitorSourceModesArray == null ? null : (from mode in this.monitorSourceModesArray.OfType<ManagementBaseObject>()
                         select Convert.ToUInt16(mode.GetPropertyValue("verticalactivepixels")))
                             .Max().ToString();
 

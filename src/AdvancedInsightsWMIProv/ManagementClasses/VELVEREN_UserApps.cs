@@ -160,9 +160,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
                     string userName;
                     try
                     {
-                        var sidObj = new System.Security.Principal.SecurityIdentifier(sid);
-                        var ntAccount = (System.Security.Principal.NTAccount)sidObj.Translate(typeof(System.Security.Principal.NTAccount));
-                        userName = ntAccount.Value; // e.g. "DOMAIN\\user" or "MACHINE\\user"
+                        userName = new System.Security.Principal.SecurityIdentifier(sid).Translate(typeof(System.Security.Principal.NTAccount)).Value; // e.g. "DOMAIN\\user" or "MACHINE\\user"
                     }
                     catch
                     {
