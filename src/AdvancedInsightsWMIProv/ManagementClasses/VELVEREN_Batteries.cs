@@ -128,13 +128,13 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
             try
             {
                 CMLogEntryWriter.WriteCMLogEntry("****************************** VELVEREN_Batteries", "1");
-                string advINFolder = UserSessionInterface.ResolveUserDatapath();
+                string userDataPath = UserSessionInterface.ResolveUserDatapath();
 
-                if (advINFolder == null) { return null; }
+                if (userDataPath == null) { return null; }
 
                 // The report is written to the resolved user data folder, so every enumeration
                 // overwrites the same file.
-                string reportName = Path.Combine(advINFolder, "battery-report.xml");
+                string reportName = Path.Combine(userDataPath, "battery-report.xml");
                 using (Process process = new Process())
                 {
                     process.StartInfo.FileName = "powercfg.exe";

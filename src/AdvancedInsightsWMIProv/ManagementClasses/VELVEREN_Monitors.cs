@@ -270,10 +270,10 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
                 byte[] bytes = val.SelectMany(BitConverter.GetBytes).ToArray();
                 string manu = System.Text.Encoding.ASCII.GetString(bytes).Replace("\0", "");
 
-                string oval;
+                string manufacturer;
                 // Returns null when the code is not in the table.
-                manuList.TryGetValue(manu, out oval);
-                return oval;
+                manuList.TryGetValue(manu, out manufacturer);
+                return manufacturer;
                 
             }
         }
@@ -313,9 +313,9 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
                 {
                     var mObject = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
                     var val = mObject.GetPropertyValue("VideoOutputTechnology").ToString();
-                    string oval;
-                    connList.TryGetValue(val, out oval);
-                    return oval;
+                    string connectionType;
+                    connList.TryGetValue(val, out connectionType);
+                    return connectionType;
                 }                
             }
         }
@@ -342,9 +342,9 @@ namespace AdvancedInsightsWMIProv.ManagementClasses {
                 
                 // Converts centimetres to inches, then takes the diagonal with Pythagoras. For
                 // example, 60 x 34 cm becomes 23.62 x 13.39 in, giving a diagonal of 27.2.
-                double convertint = 0.3937;
-                double height = cm_height * convertint;
-                double width = cm_width * convertint;
+                double inchesPerCentimetre = 0.3937;
+                double height = cm_height * inchesPerCentimetre;
+                double width = cm_width * inchesPerCentimetre;
                 double a_2 = height * height;
                 double b_2 = width * width;
                 double c_2 = a_2 + b_2;

@@ -268,7 +268,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
 		{
             // Collects the results. It is returned even after a failure, so callers get whatever
             // was gathered before the error.
-            List<VELVEREN_Updates> WMIObject = new List<VELVEREN_Updates>();
+            List<VELVEREN_Updates> updates = new List<VELVEREN_Updates>();
 
 
             // Becomes true only when this method registered the service itself, so the service is
@@ -363,7 +363,7 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
                 var searchResult = searcher.Search("IsInstalled=0 OR IsInstalled=1");
                 foreach (WUApiLib.IUpdate update in searchResult.Updates)
                 {
-                    WMIObject.Add(new VELVEREN_Updates(update) { Service = serviceCode });
+                    updates.Add(new VELVEREN_Updates(update) { Service = serviceCode });
                 }
 
 
@@ -392,8 +392,8 @@ namespace AdvancedInsightsWMIProv.ManagementClasses
                 }
             }
 
-            CMLogEntryWriter.FinishLog(WMIObject.Count);
-            return WMIObject;
+            CMLogEntryWriter.FinishLog(updates.Count);
+            return updates;
 
 
         }
